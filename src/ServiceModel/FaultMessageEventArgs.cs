@@ -28,12 +28,12 @@ namespace CALVELIA.LanneNex.ServiceModel
         /// </summary>
         /// <param name="msg">Текст сообщения</param>
         /// <param name="errorCode">Код ошибки</param>
-        /// <param name="innerException">Вложенное исключение</param>
-        public FaultMessageEventArgs(string msg, int errorCode, Exception innerException)
+        /// <param name="ex">Вложенное исключение</param>
+        public FaultMessageEventArgs(string msg, int errorCode = -1, Exception ex = null)
             : base(msg)
         {
             _errorCode = errorCode;
-            _innerException = innerException;
+            _innerException = ex;
         }
 
         /// <summary>

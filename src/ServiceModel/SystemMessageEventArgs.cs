@@ -13,9 +13,9 @@ namespace CALVELIA.LanneNex.ServiceModel
         /// <summary>
         /// Конструктор сообщения сервиса
         /// </summary>
-        /// <param name="msg">Текст сообщения</param>
-        public SystemMessageEventArgs(string msg)
-            : base(msg)
+        /// <param name="swMessage">Текст сообщения</param>
+        public SystemMessageEventArgs(string swMessage)
+            : base(swMessage)
         {
         }
         #endregion

@@ -1,6 +1,4 @@
-using CALVELIA.LanneNex.Interfaces;
 using CALVELIA.LanneNex.Models;
-using CALVELIA.LanneNex.Services;
 using CALVELIA.LanneNex.ServiceModel;
 using System;
 using System.Collections.ObjectModel;
@@ -138,7 +136,7 @@ namespace CALVELIA.LanneNex.ViewModels
         /// </summary>
         private bool CanSend(object param)
         {
-            return (this._chatAdapter != null && this._chatAdapter.State != ServiceAdapter.AdapterStates.Stopped);
+            return (this._chatAdapter != null && this._chatAdapter.State != ServiceStates.Stopped);
         }
 
         /// <summary>

@@ -1,6 +1,4 @@
-using CALVELIA.LanneNex.Interfaces;
 using CALVELIA.LanneNex.Models;
-using CALVELIA.LanneNex.Services;
 using CALVELIA.LanneNex.ServiceModel;
 using System;
 using System.Collections.ObjectModel;
@@ -176,8 +174,8 @@ namespace CALVELIA.LanneNex.ViewModels
         /// <summary>
         /// Forward search from the selected entry. A non-null parameter skips the current entry so
         /// repeated presses advance; with null the current entry can match again. With no selection
-        /// the search starts at 0. Time text is checked first, then Msg, both with case-sensitive
-        /// String.Contains. If nothing matches, the selection is left unchanged.
+        /// the search starts at 0. Time text is checked first, then Msg, both case-sensitive only when
+        /// MatchCase is set. If nothing matches, the selection is left unchanged.
         /// </summary>
         public void OnNextSearchMatch(object parameter)
         {
@@ -187,6 +185,7 @@ namespace CALVELIA.LanneNex.ViewModels
             }
 
             bool matchCase = _searchViewModel.MatchCase;
+            var comparison = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             int currEventIdx = _messagesList.IndexOf(_selectedEvent);
 
             if (currEventIdx < 0)
@@ -200,12 +199,12 @@ namespace CALVELIA.LanneNex.ViewModels
 
             while (currEventIdx < _messagesList.Count)
             {
-                if (this._messagesList[currEventIdx].EventTime.ToString("dd.MM.yyyy HH:mm:ss").Contains(_searchViewModel.SearchingText))
+                if (this._messagesList[currEventIdx].EventTime.ToString("dd.MM.yyyy HH:mm:ss").IndexOf(_searchViewModel.SearchingText, comparison) >= 0)
                 {
                     SelectedEvent = this._messagesList[currEventIdx];
                     return;
                 }
-                else if (_messagesList[currEventIdx].Msg.Contains(_searchViewModel.SearchingText))
+                else if (_messagesList[currEventIdx].Msg.IndexOf(_searchViewModel.SearchingText, comparison) >= 0)
                 {
                     SelectedEvent = this._messagesList[currEventIdx];
                     return;
@@ -227,6 +226,7 @@ namespace CALVELIA.LanneNex.ViewModels
             }
 
             bool matchCase = _searchViewModel.MatchCase;
+            var comparison = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             int currEventIdx = _messagesList.IndexOf(_selectedEvent);
 
             if (currEventIdx < 0)
@@ -240,12 +240,12 @@ namespace CALVELIA.LanneNex.ViewModels
 
             while (currEventIdx >= 0)
             {
-                if (this._messagesList[currEventIdx].EventTime.ToString("dd.MM.yyyy HH:mm:ss").Contains(_searchViewModel.SearchingText))
+                if (this._messagesList[currEventIdx].EventTime.ToString("dd.MM.yyyy HH:mm:ss").IndexOf(_searchViewModel.SearchingText, comparison) >= 0)
                 {
                     SelectedEvent = this._messagesList[currEventIdx];
                     return;
                 }
-                else if (_messagesList[currEventIdx].Msg.Contains(this._searchViewModel.SearchingText))
+                else if (_messagesList[currEventIdx].Msg.IndexOf(this._searchViewModel.SearchingText, comparison) >= 0)
                 {
                     SelectedEvent = this._messagesList[currEventIdx];
                     return;

@@ -563,7 +563,7 @@ namespace CALVELIA.LanneNex.ViewModels
                     {
                         // Добавление в журнал работы.
                         _windowDispatcher.BeginInvoke(new Action<AdapterEventArgs>(_logViewModel.OnMessageReceived), eventArgs);
-                        RaiseEventHandler(this.EDMessageReceived, sender, eventArgs);
+                        RaiseEventHandler(this.EDMessageSent, sender, eventArgs);
                     }
                     return result;
                 }
