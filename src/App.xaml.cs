@@ -87,7 +87,7 @@ namespace CALVELIA.LanneNex
 
         private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
-            if (_viewModel.HideToTray)
+            if (_viewModel.HideToTray && !_mainWindow.IsExiting)
             {
                 e.Cancel = true;
                 _mainWindow.HideToTray();

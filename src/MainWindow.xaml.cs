@@ -19,6 +19,11 @@ namespace CALVELIA.LanneNex
         }
 
         /// <summary>
+        /// Окно закрывается командой выхода из меню значка в трее
+        /// </summary>
+        public bool IsExiting { get; private set; }
+
+        /// <summary>
         /// Свернуть окно в трей
         /// </summary>
         public void HideToTray()
@@ -47,6 +52,12 @@ namespace CALVELIA.LanneNex
             WindowState = WindowState.Normal;
             Activate();
             _viewModel.IsMinimized = false;
+        }
+
+        private void Exit_Click(object sender, RoutedEventArgs e)
+        {
+            IsExiting = true;
+            Close();
         }
     }
 }
