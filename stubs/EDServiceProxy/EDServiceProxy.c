@@ -171,6 +171,8 @@ static int get_root(void* handle, const char** root)
     if (slot < 0 || slot >= MAX_CONNECTIONS || !connections[slot].open)
         return fail(ERR_HANDLE, "Подключение к сервису не открыто");
     *root = connections[slot].root;
+    if (!is_dir(*root))
+        return fail(ERR_SERVER, "Сервер ЭД недоступен: %s", *root);
     return 0;
 }
 

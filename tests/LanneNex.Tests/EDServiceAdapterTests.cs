@@ -122,6 +122,21 @@ namespace LanneNex.Tests
         }
 
         [Fact]
+        public void LostAndRestoredConnectionIsReported()
+        {
+            Assert.True(_adapter.Start());
+            Next<ClientInfoEventArgs>();
+            Next<SystemMessageEventArgs>();
+            Directory.Move(_server, _server + ".away");
+
+            var fault = Next<FaultMessageEventArgs>(30);
+            Directory.Move(_server + ".away", _server);
+
+            Assert.Equal(2, fault.ErrorCode);
+            Assert.Contains("Соединение с сервисом восстановлено", Next<SystemMessageEventArgs>(30).Msg);
+        }
+
+        [Fact]
         public void SentMessagesFormSessionHistory()
         {
             Assert.True(_adapter.Initialize());
