@@ -217,10 +217,15 @@ static int by_number(const struct dirent** a, const struct dirent** b)
     return atoi((*a)->d_name) - atoi((*b)->d_name);
 }
 
+static int has_suffix(const char* name, const char* suffix)
+{
+    size_t n = strlen(name), s = strlen(suffix);
+    return n > s && strcmp(name + n - s, suffix) == 0;
+}
+
 static int is_header_file(const struct dirent* e)
 {
-    size_t n = strlen(e->d_name);
-    return n > 4 && strcmp(e->d_name + n - 4, ".hdr") == 0;
+    return has_suffix(e->d_name, ".hdr");
 }
 
 /* Headers of the history, by id; each entry holds the id and the text of its .hdr file */
@@ -303,12 +308,6 @@ static int find_record(const char* root, const char* sessionId, int historyId, c
         free(*text);
     }
     return fail(ERR_NOT_FOUND, "Сообщение %d сессии %s не найдено", historyId, sessionId);
-}
-
-static int has_suffix(const char* name, const char* suffix)
-{
-    size_t n = strlen(name), s = strlen(suffix);
-    return n > s && strcmp(name + n - s, suffix) == 0;
 }
 
 static int by_name(const struct dirent** a, const struct dirent** b)
