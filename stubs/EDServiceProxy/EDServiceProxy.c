@@ -34,7 +34,6 @@
 typedef struct { char* p; size_t len, cap; } buf_t;
 
 static struct { int open; char root[4096]; } connections[MAX_CONNECTIONS];
-static int options[3];
 static __thread char last_error[1024];
 
 static int fail(int code, const char* fmt, ...)
@@ -165,6 +164,14 @@ static void kv_value(const char* text, const char* key, char* out, size_t size)
     }
 }
 
+/* An element <Name>value</Name> with the value of Key in a text of lines */
+static void add_kv_element(buf_t* b, const char* text, const char* key, const char* name)
+{
+    char value[256];
+    kv_value(text, key, value, sizeof value);
+    add_element(b, name, value);
+}
+
 static int get_root(void* handle, const char** root)
 {
     intptr_t slot = (intptr_t)handle - 1;
@@ -176,12 +183,11 @@ static int get_root(void* handle, const char** root)
     return 0;
 }
 
-static void* copy_out(const char* data, size_t size, unsigned char** out, int* length)
+static void copy_out(const char* data, size_t size, unsigned char** out, int* length)
 {
     *out = malloc(size ? size : 1);
     memcpy(*out, data, size);
     *length = (int)size;
-    return *out;
 }
 
 static void take_buffer(buf_t* b, unsigned char** out, int* length)
@@ -380,9 +386,7 @@ int Release(void* handle)
 
 int SetConnectionOptions(int autoReconnect, int useSystemProxy, int useSSL)
 {
-    options[0] = autoReconnect;
-    options[1] = useSystemProxy;
-    options[2] = useSSL;
+    (void)autoReconnect; (void)useSystemProxy; (void)useSSL;
     return 0;
 }
 
@@ -425,20 +429,16 @@ int CheckNewMessages(void* handle, unsigned char** data, int* length)
     record_t* records;
     n = load_history(root, &records);
     for (int i = 0; i < n; i++) {
-        char order[16], ticket[16], value[256];
+        char order[16], ticket[16];
         kv_value(records[i].text, "Order", order, sizeof order);
         kv_value(records[i].text, "Ticket", ticket, sizeof ticket);
         if (strcmp(order, "4") != 0 || *ticket) continue;
         adds(&b, "<Header>");
-        kv_value(records[i].text, "Session", value, sizeof value);
-        add_element(&b, "SessionID", value);
+        add_kv_element(&b, records[i].text, "Session", "SessionID");
         addf(&b, "<HistoryId>%d</HistoryId>", records[i].id);
-        kv_value(records[i].text, "MessageType", value, sizeof value);
-        add_element(&b, "MessageType", value);
-        kv_value(records[i].text, "EnvelopeID", value, sizeof value);
-        add_element(&b, "EnvelopeId", value);
-        kv_value(records[i].text, "InitialEnvelopeID", value, sizeof value);
-        add_element(&b, "InitialEnvelopeId", value);
+        add_kv_element(&b, records[i].text, "MessageType", "MessageType");
+        add_kv_element(&b, records[i].text, "EnvelopeID", "EnvelopeId");
+        add_kv_element(&b, records[i].text, "InitialEnvelopeID", "InitialEnvelopeId");
         adds(&b, "<Order>4</Order></Header>");
     }
     free_history(records, n);
@@ -536,12 +536,9 @@ int GetSessionHistory(void* handle, const char* sessionId, unsigned char** data,
         addf(&list, "<HistoryID>%d</HistoryID>", records[i].id);
         kv_value(records[i].text, "Order", value, sizeof value);
         addf(&list, "<Order>%d</Order>", atoi(value));
-        kv_value(records[i].text, "MessageType", value, sizeof value);
-        add_element(&list, "MessageType", value);
-        kv_value(records[i].text, "EnvelopeID", value, sizeof value);
-        add_element(&list, "EnvelopeID", value);
-        kv_value(records[i].text, "InitialEnvelopeID", value, sizeof value);
-        add_element(&list, "InitialEnvelopeID", value);
+        add_kv_element(&list, records[i].text, "MessageType", "MessageType");
+        add_kv_element(&list, records[i].text, "EnvelopeID", "EnvelopeID");
+        add_kv_element(&list, records[i].text, "InitialEnvelopeID", "InitialEnvelopeID");
         kv_value(records[i].text, "Date", last, sizeof last);
         if (!*first) strcpy(first, last);
         add_element(&list, "Date", last);
