@@ -99,13 +99,13 @@ namespace CALVELIA.LanneNex.ServiceModel
         /// <returns></returns>
         public override string ToShortString()
         {
-            // Dereferences Header without a check, so events built with a null header throw here
-            // and in ToLongString.
+            // Events built with a null header leave the header fields empty here and in
+            // ToLongString.
             return new StringBuilder(this.EventTime.ToString("<dd.MM.yyyy HH:mm:ss>"))
                 .Append(" [ЭД] ")
-                .Append(Header.MessageType)
+                .Append(Header?.MessageType)
                 .Append(" ")
-                .Append(Header.EnvelopeId)
+                .Append(Header?.EnvelopeId)
                 .Append(" ")
                 .Append(this.Msg)
                 .ToString();
@@ -123,12 +123,12 @@ namespace CALVELIA.LanneNex.ServiceModel
                 .Append("\r\n\tВремя: ").Append(this.EventTime.ToString("dd.MM.yyyy HH:mm:ss"))
                 .Append("\r\n\tТип: ").Append("ЭД")
                 .Append("\r\n\tТекст: ").Append(this.Msg)
-                .Append("\r\n\tMessageType: ").Append(this.Header.MessageType)
-                .Append("\r\n\tEnvelopeID: ").Append(this.Header.EnvelopeId)
-                .Append("\r\n\tInitialEnvelopeID: ").Append(this.Header.InitialEnvelopeId)
-                .Append("\r\n\tActionDate: ").Append(this.Header.ActionDate.ToString("dd.MM.yyyy HH:mm:ss"))
-                .Append("\r\n\tProcessID: ").Append(this.Header.ProcId)
-                .Append("\r\n\tSessionID: ").Append(this.Header.SessionID)
+                .Append("\r\n\tMessageType: ").Append(this.Header?.MessageType)
+                .Append("\r\n\tEnvelopeID: ").Append(this.Header?.EnvelopeId)
+                .Append("\r\n\tInitialEnvelopeID: ").Append(this.Header?.InitialEnvelopeId)
+                .Append("\r\n\tActionDate: ").Append(this.Header?.ActionDate.ToString("dd.MM.yyyy HH:mm:ss"))
+                .Append("\r\n\tProcessID: ").Append(this.Header?.ProcId)
+                .Append("\r\n\tSessionID: ").Append(this.Header?.SessionID)
                 .Append("\r\n}")
                 .ToString();
         }

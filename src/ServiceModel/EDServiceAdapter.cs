@@ -148,14 +148,13 @@ namespace CALVELIA.LanneNex.ServiceModel
                 }
                 catch (ServiceException ex) {
                     logger.Error("Ошибка инициализации подключения к сервису. {0}", ex.ToString());
-                    // The event is raised without a null check. If nobody has subscribed yet, this
-                    // throws NullReferenceException from inside the catch block.
-                    ServiceEventCaused(this, new FaultMessageEventArgs(String.Format("Ошибка инициализации подключения к сервису. {0}", ex.Message), ex.Code));
+                    // Nobody may have subscribed yet, so the fault event is raised only to a subscriber.
+                    ServiceEventCaused?.Invoke(this, new FaultMessageEventArgs(String.Format("Ошибка инициализации подключения к сервису. {0}", ex.Message), ex.Code));
                     return false;
                 }
                 catch (Exception ex) {
                     logger.Error("Ошибка инициализации подключения к сервису. {0}", ex.Message);
-                    ServiceEventCaused(this, new FaultMessageEventArgs(String.Format("Ошибка инициализации подключения к сервису. {0}", ex.Message)));
+                    ServiceEventCaused?.Invoke(this, new FaultMessageEventArgs(String.Format("Ошибка инициализации подключения к сервису. {0}", ex.Message)));
                     return false;
                 }
                 // The state becomes Initialized only after the proxy handle has been obtained. On
@@ -286,11 +285,11 @@ namespace CALVELIA.LanneNex.ServiceModel
 
                 }
                 catch (ServiceException ex) {
-                    ServiceEventCaused(this, new FaultMessageEventArgs(String.Format("Ошибка отправки сообщения чата сервису ЭД. {0}", ex.ToString()), ex.Code));
+                    ServiceEventCaused?.Invoke(this, new FaultMessageEventArgs(String.Format("Ошибка отправки сообщения чата сервису ЭД. {0}", ex.ToString()), ex.Code));
                     return false;
                 }
                 catch (Exception ex) {
-                    ServiceEventCaused(this, new FaultMessageEventArgs(String.Format("Ошибка отправки сообщения чата сервису ЭД. {0}", ex.Message)));
+                    ServiceEventCaused?.Invoke(this, new FaultMessageEventArgs(String.Format("Ошибка отправки сообщения чата сервису ЭД. {0}", ex.Message)));
                     return false;
                 }
             }
@@ -336,11 +335,11 @@ namespace CALVELIA.LanneNex.ServiceModel
                 }
             }
             catch (ServiceException ex) {
-                ServiceEventCaused(this, new FaultMessageEventArgs(String.Format("Ошибка при получении информации о сесии {0}. {1}", sessionID, ex.ToString()), ex.Code));
+                ServiceEventCaused?.Invoke(this, new FaultMessageEventArgs(String.Format("Ошибка при получении информации о сесии {0}. {1}", sessionID, ex.ToString()), ex.Code));
                 return false;
             }
             catch (Exception ex) {
-                ServiceEventCaused(this, new FaultMessageEventArgs(String.Format("Ошибка при получении информации о сесии {0}", sessionID), ex: ex));
+                ServiceEventCaused?.Invoke(this, new FaultMessageEventArgs(String.Format("Ошибка при получении информации о сесии {0}", sessionID), ex: ex));
                 return false;
             }
             return true;
@@ -389,11 +388,13 @@ namespace CALVELIA.LanneNex.ServiceModel
                     logger.Error("Ошибка освобождения контекста подключения к сервису. {0}", ex.Message);
                     return false;
                 }
-                // The settings go back to their defaults (no SSL, 30 s). _serverURL and
-                // _configParams are kept, so a new Initialize reuses the URL but not the SSL and
-                // period values, unless ConfigParams is set again.
+                // The settings go back to their defaults (no SSL, 30 s), and the kept _configParams
+                // are applied again, so a new Initialize uses the configured URL, SSL and period.
                 _useSSL = false;
                 _checkPeriod = 30;
+                var pars = _configParams;
+                _configParams = null;
+                SetConfigParams(pars);
                 _state = ServiceStates.NotInitialized;
             }
             return true;
@@ -627,8 +628,8 @@ namespace CALVELIA.LanneNex.ServiceModel
                 // Stopping is set before the timer is disposed. A callback already running then
                 // sees a non-Started state at its next check and returns.
                 _state = ServiceStates.Stopping;
-                // The field is cleared before disposal, so the callback's finally block finds null
-                // and does not re-arm a disposed timer.
+                // The field is cleared before disposal, so a later callback finds null; one
+                // already running ignores the disposed timer in its finally block.
                 var ct = _checkServiceTimer;
                 _checkServiceTimer = null;
                 ct.Dispose(autoEvent);
@@ -658,9 +659,13 @@ namespace CALVELIA.LanneNex.ServiceModel
 
             // The timer is paused for the whole poll, so a slow service (each proxy call may wait
             // up to a minute) cannot make ticks overlap. The finally block re-arms it on every
-            // exit path, including the early returns.
-            if(_checkServiceTimer != null)
-                _checkServiceTimer.Change(Timeout.Infinite, Timeout.Infinite);   // Останавливаем таймер
+            // exit path, including the early returns. Stop may clear and dispose the timer at any
+            // moment, so this poll keeps its own reference and ignores a timer already disposed.
+            var timer = _checkServiceTimer;
+            try {
+                if (timer != null) timer.Change(Timeout.Infinite, Timeout.Infinite);   // Останавливаем таймер
+            }
+            catch (ObjectDisposedException) { }
             
             try {
                 logger.Info("Начало опроса новых входящих сообщений от ТС");
@@ -863,10 +868,12 @@ namespace CALVELIA.LanneNex.ServiceModel
                 logger.Info("Конец опроса новых входящих сообщений от ТС");
             }
             finally {
-                // This restarts the timer even after an early return. If StopCheckServiceTimer has
-                // already set the field to null, the null check keeps a disposed timer from being
-                // re-armed.
-                if (_checkServiceTimer != null) _checkServiceTimer.Change(_checkPeriod * 1000, _checkPeriod * 1000);//запускаем таймер при любом исходе  
+                // This restarts the timer even after an early return. A timer that
+                // StopCheckServiceTimer has already disposed is not re-armed.
+                try {
+                    if (timer != null) timer.Change(_checkPeriod * 1000, _checkPeriod * 1000);//запускаем таймер при любом исходе  
+                }
+                catch (ObjectDisposedException) { }
             }
 
         }

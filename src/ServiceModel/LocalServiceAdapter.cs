@@ -204,9 +204,9 @@ namespace CALVELIA.LanneNex.ServiceModel
                 if (State != ServiceStates.Initialized)
                     return false;
 
-                // ConfigParams is cleared here, so the caller has to set it again before the next
-                // Initialize; a null dictionary would skip the folder checks.
-                _configParams = null;
+                // ConfigParams is emptied here, so the caller has to set it again before the next
+                // Initialize, which otherwise refuses the missing folders.
+                _configParams = new Dictionary<string, string>();
                 _inputCatalog = "";
                 _outputCatalog = "";
                 _checkPeriod = 10;
@@ -275,15 +275,21 @@ namespace CALVELIA.LanneNex.ServiceModel
 
         /// <summary>
         /// Timer callback. It pauses the timer for the whole pass so passes never overlap, and
-        /// re-arms it in finally unless Stop has cleared it.
+        /// re-arms it in finally unless Stop has disposed it. Stop may do so at any moment, so the
+        /// pass keeps its own reference to the timer.
         /// </summary>
         private void CheckServiceTimerElapsed(object state)
         {
             if (State != ServiceStates.Started || ServiceEventCaused == null)
                 return;
 
-            if (_checkServiceTimer != null)
-                _checkServiceTimer.Change(-1, -1);
+            var timer = _checkServiceTimer;
+            try
+            {
+                if (timer != null)
+                    timer.Change(-1, -1);
+            }
+            catch (ObjectDisposedException) { }
 
             try
             {
@@ -366,8 +372,12 @@ namespace CALVELIA.LanneNex.ServiceModel
             }
             finally
             {
-                if (_checkServiceTimer != null)
-                    _checkServiceTimer.Change(_checkPeriod * 1000, _checkPeriod * 1000);
+                try
+                {
+                    if (timer != null)
+                        timer.Change(_checkPeriod * 1000, _checkPeriod * 1000);
+                }
+                catch (ObjectDisposedException) { }
             }
         }
 
@@ -414,9 +424,11 @@ namespace CALVELIA.LanneNex.ServiceModel
                 if (!Directory.Exists(trashDir))
                     Directory.CreateDirectory(trashDir);
 
-                // File.Move throws if a file of the same name is already in trash; that failure is
-                // swallowed and the method returns an empty string.
+                // A file of the same name already in trash is kept: the new one gets a GUID before
+                // its name. A failed move is swallowed and the method returns an empty string.
                 string newFileName = string.Format(@"{0}\{1}", trashDir, Path.GetFileName(fileName));
+                if (File.Exists(newFileName))
+                    newFileName = string.Format(@"{0}\{1}-{2}", trashDir, System.Guid.NewGuid().ToString(), Path.GetFileName(fileName));
                 System.IO.File.Move(fileName, newFileName);
                 return trashDir;
             }

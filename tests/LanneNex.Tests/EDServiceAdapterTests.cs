@@ -23,7 +23,7 @@ namespace LanneNex.Tests
         public EDServiceAdapterTests()
         {
             File.WriteAllText(Path.Combine(_server, "workplace.ini"), "client_name=ООО Клиент\nbalance=150.25\ntariff_type=1\n");
-            _adapter.ConfigParams = new Dictionary<string, string> { { "ServiceURL", _server }, { "UseSSL", "0" }, { "CheckPeriod", "20" } };
+            _adapter.ConfigParams = new Dictionary<string, string> { { "ServiceURL", _server }, { "UseSSL", "1" }, { "CheckPeriod", "20" } };
             // Messages of type CMN.REJECT are not handled
             _adapter.ServiceEventCaused += (sender, args) => {
                 _events.Add(args);
@@ -84,6 +84,13 @@ namespace LanneNex.Tests
             Assert.Equal(computerCode, client.ComputerCode);
             Assert.Contains(_server, Next<SystemMessageEventArgs>().Msg);
             Assert.Equal(ServiceStates.Started, _adapter.State);
+
+            // Stop releases the connection; a new start keeps the configured settings
+            Assert.True(_adapter.Stop());
+            Next<SystemMessageEventArgs>();
+            Assert.True(_adapter.Start());
+            Assert.Contains("Период опроса: 20 секунд", Next<SystemMessageEventArgs>().Msg);
+            Assert.True(_adapter.UseSSL);
         }
 
         [Fact]
@@ -192,6 +199,11 @@ namespace LanneNex.Tests
             Assert.Contains("missing", fault.Msg);
             Assert.Equal(ServiceStates.NotInitialized, _adapter.State);
             Assert.False(_adapter.SendChatMessage(new ChatMessageEventArgs(new ChatMessage { Message = "-" })));
+
+            // Without a subscriber the failure is still a false result
+            var unsubscribed = new EDServiceAdapter { ConfigParams = _adapter.ConfigParams };
+            Assert.False(unsubscribed.Initialize());
+            Assert.False(unsubscribed.SendChatMessage(new ChatMessageEventArgs(new ChatMessage { Message = "-" })));
         }
     }
 }

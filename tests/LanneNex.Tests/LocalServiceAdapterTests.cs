@@ -66,20 +66,26 @@ namespace LanneNex.Tests
             Assert.True(SpinWait.SpinUntil(() => File.Exists(file) != handled, 5000));
         }
 
-        [Fact]
-        public void BrokenFileGoesToTrash()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BrokenFileGoesToTrash(bool nameTaken)
         {
+            var trash = Directory.CreateDirectory(Path.Combine(_output, "trash")).FullName;
+            if (nameTaken)
+                File.WriteAllText(Path.Combine(trash, "broken.xml"), "<Earlier/>");
             Assert.True(_adapter.Initialize());
             Assert.True(_adapter.Start());
             File.WriteAllText(Path.Combine(_output, "broken.xml"), "<NotAnEnvelope/>");
 
             var fault = Next<FaultMessageEventArgs>();
+            Assert.True(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(_output, "broken.xml")), 5000));
             Next<SystemMessageEventArgs>();
 
             Assert.Contains("broken.xml", fault.Msg);
             Assert.IsType<ApplicationException>(fault.InnerException);
-            Assert.False(File.Exists(Path.Combine(_output, "broken.xml")));
-            Assert.True(File.Exists(Path.Combine(_output, "trash", "broken.xml")));
+            Assert.Equal(nameTaken ? new[] { "<Earlier/>", "<NotAnEnvelope/>" } : new[] { "<NotAnEnvelope/>" },
+                Directory.GetFiles(trash).Select(File.ReadAllText).OrderBy(text => text));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using CALVELIA.LanneNex.Models;
+using CALVELIA.LanneNex.ServiceModel;
 using Xunit;
 
 namespace LanneNex.Tests
@@ -76,6 +77,15 @@ namespace LanneNex.Tests
             Assert.True(copy.IsIn);
             Assert.Equal("10000000", copy.UserInfo.CustomsCode);
             Assert.Null(EDHeader.CreateHeaderFromXml("<Header>"));
+        }
+
+        [Fact]
+        public void LogEntryWithoutHeaderIsWritten()
+        {
+            var entry = new EDMessageEventArgs("Ошибка сохранения", (EDHeader)null);
+
+            Assert.EndsWith("Ошибка сохранения", entry.ToShortString());
+            Assert.Contains("Текст: Ошибка сохранения", entry.ToLongString());
         }
 
         private static string WorkplaceInfo(string fields)
