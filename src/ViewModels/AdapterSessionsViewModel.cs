@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -17,6 +18,11 @@ namespace CALVELIA.LanneNex.ViewModels
     {
         private IESADSessionService _sessionAdapter;
         private ObservableCollection<SessionViewModel> _sessionList = new ObservableCollection<SessionViewModel>();
+        /// <summary>
+        /// Every session created, kept on the message thread and searched there: SessionList
+        /// changes only on the window thread and lacks a session whose add is still queued.
+        /// </summary>
+        private List<SessionViewModel> _createdSessions = new List<SessionViewModel>();
         private Dispatcher _windowDispatcher;
 
         /// <summary>
@@ -65,7 +71,7 @@ namespace CALVELIA.LanneNex.ViewModels
             if (eventArgs.Header != null && eventArgs.Header.SessionID.Length == 36)
             {
                 SessionViewModel sessionVM =
-                    _sessionList
+                    _createdSessions
                         .FirstOrDefault(svm => svm.Session.SessionID == eventArgs.Header.SessionID);
 
                 //если сессии нет, создаем ее, беря историю из базы
@@ -84,8 +90,9 @@ namespace CALVELIA.LanneNex.ViewModels
                         sessionVM = new SessionViewModel(new CALVELIASession(eventArgs.Header));
                     }
 
-                    // The add is queued, so the list does not contain the new session until the
-                    // dispatcher runs it.
+                    // The add is queued, so SessionList does not contain the new session until the
+                    // dispatcher runs it; _createdSessions does at once.
+                    _createdSessions.Add(sessionVM);
                     _windowDispatcher.BeginInvoke((Action<SessionViewModel>)delegate(SessionViewModel svm)
                     {
                         SessionList.Add(svm);

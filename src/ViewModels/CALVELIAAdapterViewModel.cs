@@ -384,6 +384,10 @@ namespace CALVELIA.LanneNex.ViewModels
             {
                 _outputAdapter.ServiceEventCaused -= OnMessageReceived;
             }
+            if (_clientAdapter != null)
+            {
+                _clientAdapter.ServiceEventCaused -= OnMessageReceived;
+            }
 
             if (_chatViewModel != null && _chatViewModel.ChatAdapter != null)
             {
