@@ -287,7 +287,7 @@ namespace CALVELIA.LanneNex.ServiceModel
             try
             {
                 if (timer != null)
-                    timer.Change(-1, -1);
+                    timer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             catch (ObjectDisposedException) { }
 
