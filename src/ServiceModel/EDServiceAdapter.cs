@@ -247,7 +247,7 @@ namespace CALVELIA.LanneNex.ServiceModel
                     }
                     catch (Exception ex) {
                         logger.Error("Ошибка отправки сообщения сервису ЭД. {0}", ex.Message);
-                        ServiceEventCaused(this, new FaultMessageEventArgs(String.Format("Ошибка отправки сообщения сервису ЭД"), -1, ex));
+                        ServiceEventCaused(this, new FaultMessageEventArgs("Ошибка отправки сообщения сервису ЭД", -1, ex));
                         return false;
                     }
                 }
@@ -708,7 +708,7 @@ namespace CALVELIA.LanneNex.ServiceModel
                     logger.Error("Ошибка при опросе сервера ЭД. {0}", ex.Message);
                     // Non-service exceptions do not set _isConnectionError. They raise a fault
                     // event on every tick and never cause the "restored" message.
-                    ServiceEventCaused(this, new FaultMessageEventArgs(String.Format("Ошибка при опросе сервера ЭД"), ex: ex));
+                    ServiceEventCaused(this, new FaultMessageEventArgs("Ошибка при опросе сервера ЭД", ex: ex));
                     return;
                 }
 
@@ -732,7 +732,7 @@ namespace CALVELIA.LanneNex.ServiceModel
                 catch (Exception ex) {
                     logger.Error("Ошибка при опросе сервера ЭД.Ошибка обработки ответа от сервера. {0}", ex.Message);
                     ServiceEventCaused(this, new FaultMessageEventArgs(
-                        String.Format("Ошибка при опросе сервера ЭД. Ошибка обработки ответа от сервера"), ex: ex));
+                        "Ошибка при опросе сервера ЭД. Ошибка обработки ответа от сервера", ex: ex));
                     return;
                 }
 
@@ -937,8 +937,8 @@ namespace CALVELIA.LanneNex.ServiceModel
             catch (Exception ex) {
                 // A malformed response raises one fault event and returns the items parsed before
                 // the error. It may return an empty list, but never null.
-                ServiceEventCaused(this, new FaultMessageEventArgs(String.Format(
-                    "Ошибка обработки списка новых сообщений. Неверный внутренний формат"), ex: ex));
+                ServiceEventCaused(this, new FaultMessageEventArgs(
+                    "Ошибка обработки списка новых сообщений. Неверный внутренний формат", ex: ex));
             }
 
             return EDMsgList;

@@ -484,7 +484,7 @@ namespace CALVELIA.LanneNex.ViewModels
                     if (args.Header.Order != 4 && args.Header.Order != 1)
                         return true;
 
-                    bool result = _outputAdapter.SendMessage(eventArgs as EDMessageEventArgs);
+                    bool result = _outputAdapter.SendMessage(args);
                     // The body is dropped only after SendMessage has used it, because the same
                     // args object is queued to the log and the sessions list and would otherwise
                     // keep a possibly large payload alive.

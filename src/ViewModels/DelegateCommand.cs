@@ -56,7 +56,7 @@ namespace CALVELIA.LanneNex.ViewModels
             {
                 if (_executeStack.Count > 0)
                 {
-                    _command = _executeStack.Pop(); ;
+                    _command = _executeStack.Pop();
                 }
                 else
                 {
@@ -80,7 +80,7 @@ namespace CALVELIA.LanneNex.ViewModels
             {
                 if (_executeStack.Count > 0)
                 {
-                    _command = _executeStack.Pop(); ;
+                    _command = _executeStack.Pop();
                 }
                 else
                 {
@@ -97,7 +97,7 @@ namespace CALVELIA.LanneNex.ViewModels
             {
                 if (_canExecuteStack.Count > 0)
                 {
-                    _canExecute = _canExecuteStack.Pop(); ;
+                    _canExecute = _canExecuteStack.Pop();
                 }
                 else
                 {

@@ -69,8 +69,7 @@ namespace CALVELIA.LanneNex.ViewModels
             cmd.IsChecked = this.MatchCase;
             cmd.Delegate(OnCheckableCommand);
             result.Add(cmd);
-            cmd = AdapterCommands.CheckableCommand;
-            
+
             result.Add(AdapterCommands.SeparatorCommand);
             result.Add(this.NextMatchCommand);
             result.Add(this.PrevMatchCommand);
