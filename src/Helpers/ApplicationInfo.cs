@@ -71,8 +71,8 @@ namespace CALVELIA.LanneNex.Helpers
 				object[] attributes = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Reflection.AssemblyProductAttribute), false);
 				if (attributes.Length > 0)
 				{
-					System.Reflection.AssemblyProductAttribute titleAttribute = (System.Reflection.AssemblyProductAttribute)attributes[0];
-					return titleAttribute.Product;
+					System.Reflection.AssemblyProductAttribute productAttribute = (System.Reflection.AssemblyProductAttribute)attributes[0];
+					return productAttribute.Product;
 				}
 				return "";
 			}
@@ -99,8 +99,8 @@ namespace CALVELIA.LanneNex.Helpers
 				object[] attributes = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Reflection.AssemblyDescriptionAttribute), false);
 				if (attributes.Length > 0)
 				{
-					System.Reflection.AssemblyDescriptionAttribute titleAttribute = (System.Reflection.AssemblyDescriptionAttribute)attributes[0];
-					return titleAttribute.Description;
+					System.Reflection.AssemblyDescriptionAttribute descriptionAttribute = (System.Reflection.AssemblyDescriptionAttribute)attributes[0];
+					return descriptionAttribute.Description;
 				}
 				return "";
 			}
@@ -116,8 +116,8 @@ namespace CALVELIA.LanneNex.Helpers
 				object[] attributes = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Reflection.AssemblyCopyrightAttribute), false);
 				if (attributes.Length > 0)
 				{
-					System.Reflection.AssemblyCopyrightAttribute titleAttribute = (System.Reflection.AssemblyCopyrightAttribute)attributes[0];
-					return titleAttribute.Copyright;
+					System.Reflection.AssemblyCopyrightAttribute copyrightAttribute = (System.Reflection.AssemblyCopyrightAttribute)attributes[0];
+					return copyrightAttribute.Copyright;
 				}
 				return "";
 			}
@@ -133,8 +133,8 @@ namespace CALVELIA.LanneNex.Helpers
 				object[] attributes = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(System.Reflection.AssemblyCompanyAttribute), false);
 				if (attributes.Length > 0)
 				{
-					System.Reflection.AssemblyCompanyAttribute titleAttribute = (System.Reflection.AssemblyCompanyAttribute)attributes[0];
-					return titleAttribute.Company;
+					System.Reflection.AssemblyCompanyAttribute companyAttribute = (System.Reflection.AssemblyCompanyAttribute)attributes[0];
+					return companyAttribute.Company;
 				}
 				return "";
 			}
@@ -150,8 +150,8 @@ namespace CALVELIA.LanneNex.Helpers
 				object[] attributes = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyCompanyAddressAttribute), false);
 				if (attributes.Length > 0)
 				{
-					AssemblyCompanyAddressAttribute titleAttribute = (AssemblyCompanyAddressAttribute)attributes[0];
-					return titleAttribute.CompanyAddress;
+					AssemblyCompanyAddressAttribute companyAddressAttribute = (AssemblyCompanyAddressAttribute)attributes[0];
+					return companyAddressAttribute.CompanyAddress;
 				}
 				return "";
 			}

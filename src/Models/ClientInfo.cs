@@ -53,9 +53,9 @@ namespace CALVELIA.LanneNex.Models
 			if (eEnvelope == null) throw new ApplicationException("Не найден тэг Envelope");
 			XmlElement eBody = eEnvelope.SelectSingleNode("env:Body", nsms) as XmlElement;
 			if (eBody == null) throw new ApplicationException("Не найден тэг Body");
-			XmlElement eError = eBody.SelectSingleNode("ns2:getWorkplaceInfoResponse", nsms) as XmlElement;
-			if (eError == null) throw new ApplicationException("Не найден тэг getWorkplaceInfoResponse");
-			XmlElement eReturn = eError.SelectSingleNode("return", nsms) as XmlElement;
+			XmlElement eResponse = eBody.SelectSingleNode("ns2:getWorkplaceInfoResponse", nsms) as XmlElement;
+			if (eResponse == null) throw new ApplicationException("Не найден тэг getWorkplaceInfoResponse");
+			XmlElement eReturn = eResponse.SelectSingleNode("return", nsms) as XmlElement;
 			if (eReturn == null) throw new ApplicationException("Не найден тэг return");
 			XmlElement eWorkInfo = eReturn.SelectSingleNode("ns3:WorkplaceInfo", nsms) as XmlElement;
 			if (eWorkInfo == null) throw new ApplicationException("Не найден тэг WorkplaceInfo");

@@ -24,7 +24,7 @@ namespace CALVELIA.LanneNex.ViewModels
         private int _selectedIndex = -1;
         private ActivableViewModel _selectedViewModel = null;
         private ClientInfo _currentClient = new ClientInfo();
-        private bool _isMinimize = false;
+        private bool _isMinimized = false;
         private bool _isTrayVisible = true;
         private bool _hideToTray = false;
         private bool _newMessageNotif = false;
@@ -212,13 +212,13 @@ namespace CALVELIA.LanneNex.ViewModels
         {
             get
             {
-                return _isMinimize;
+                return _isMinimized;
             }
             set
             {
-                if (value != _isMinimize)
+                if (value != _isMinimized)
                 {
-                    _isMinimize = value;
+                    _isMinimized = value;
                     RaisePropertyChanged(() => IsMinimized);
                     if (this.SelectedViewModel != null)
                     {
@@ -226,7 +226,7 @@ namespace CALVELIA.LanneNex.ViewModels
                         // again when it is shown.
                         this.SelectedViewModel.IsActive = !value;
                     }
-                    if (!_isMinimize)
+                    if (!_isMinimized)
                     {
                         this.TrayToolTipText = "Взаимодействие с сервисом ЭД";
                         // The setter ignores an equal value, so it is cleared and then restored.
