@@ -380,7 +380,7 @@ namespace CALVELIA.LanneNex.ViewModels
             {
                 _inputAdapter.ServiceEventCaused -= OnMessageReceived;
             }
-            if (_inputAdapter != null)
+            if (_outputAdapter != null)
             {
                 _outputAdapter.ServiceEventCaused -= OnMessageReceived;
             }
